@@ -13,15 +13,12 @@ using UnityEngine.InputSystem;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BoneLib.Nullables;
-using Il2CppSLZ.Marrow.Utilities;
 using MoonSharp.Interpreter.REPL;
 using MelonLoader.Utils;
 using System.IO;
 using System.Runtime.ConstrainedExecution;
 using UnityEngine.SceneManagement;
 using static BoneLib.Player;
-using static Il2CppSystem.Collections.Specialized.BitVector32;
 namespace lumod
 {
 
