@@ -94,6 +94,7 @@ namespace lumod
             scr.Globals["player"] = new PlayerApi(scr);
             //function hooks
             scr.Globals["onUpdate"] = (Action<DynValue>)(fn => updateHandlers.Add(fn));
+            scr.Globals["onFixedUpdate"] = (Action<DynValue>)(fn => fixedUpdateHandlers.Add(fn));
             scr.Globals["onKeyDown"] = (Action<DynValue>)(fn => keyHandlers.Add(fn));
             scr.Globals["onSceneWasLoaded"] = (Action<DynValue>)(fn => sceneHandlers.Add(fn));
 
@@ -194,7 +195,7 @@ namespace lumod
             {
                 try
                 {
-                    l.Function.Call(l, sceneName);
+                    l.Function.Call(sceneName);
                 }
                 catch (ScriptRuntimeException ex)
                 {
@@ -237,6 +238,7 @@ namespace lumod
             {
                 MelonLogger.Msg("Reloading lua");
                 updateHandlers = new List<DynValue>();
+                fixedUpdateHandlers = new List<DynValue>();
                 sceneHandlers = new List<DynValue>();
                 keyHandlers = new List<DynValue>();
                 try
@@ -263,7 +265,7 @@ namespace lumod
                 {
                     try
                     {
-                        l.Function.Call(l, keyName);
+                        l.Function.Call(keyName);
                     }
                     catch (ScriptRuntimeException ex)
                     {
