@@ -27,6 +27,7 @@ public class Host : IDisposable
         MelonLogger.Msg($"Loading {info.Name} v{info.Version} by {info.Author}");
         mod = (MelonMod)Activator.CreateInstance(info.SystemType);
         SceneManager.sceneLoaded += OnSceneLoaded;
+        _ = Player.RigManager; // the game's rig is in the world before any script runs
         mod.OnEarlyInitializeMelon();
         mod.OnInitializeMelon();
         mod.OnLateInitializeMelon();
@@ -36,7 +37,7 @@ public class Host : IDisposable
 
     public void Dispose() => SceneManager.sceneLoaded -= OnSceneLoaded;
 
-    public void Frame()
+    void Frame()
     {
         mod.OnFixedUpdate();
         mod.OnUpdate();

@@ -4,7 +4,6 @@ using System.Linq;
 using BoneLib;
 using BoneLib.BoneMenu;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 // One test for each job in JOBS.md, in its order.
