@@ -59,18 +59,19 @@ public class Host : IDisposable
         bool left = words.ElementAtOrDefault(1) == "left", side = left || words.ElementAtOrDefault(1) == "right";
         var hand = left ? Player.LeftHand : Player.RightHand;
         var controller = left ? Player.LeftController : Player.RightController;
+        bool button = command == "button" && side && words.Length == 3;
         if (command == "frames" && words.Length <= 2 && int.TryParse(words.ElementAtOrDefault(1) ?? "1", out int frames))
             for (int i = 0; i < frames; i++)
                 Frame();
         else if (command == "key" && words.Length == 2 && Enum.TryParse<Key>(words[1], true, out var key) && Enum.IsDefined(key) && key != Key.None)
             PressForOneFrame(down => Keyboard.current[key].isPressed = Keyboard.current[key].wasPressedThisFrame = down);
-        else if (command == "button" && side && words.Length == 3 && words[2] == "a")
+        else if (button && words[2] == "a")
             PressForOneFrame(down => controller.aButton = controller.aButtonDown = down);
-        else if (command == "button" && side && words.Length == 3 && words[2] == "b")
+        else if (button && words[2] == "b")
             PressForOneFrame(down => controller.bButton = controller.bButtonDown = down);
-        else if (command == "button" && side && words.Length == 3 && words[2] == "stick")
+        else if (button && words[2] == "stick")
             PressForOneFrame(down => controller.thumbStickDown = down);
-        else if (command == "button" && side && words.Length == 3 && words[2] == "trigger")
+        else if (button && words[2] == "trigger")
             PressForOneFrame(down => hand._indexTriggerAxis = (hand._indexButtonDown = down) ? 1f : 0f);
         else if (command == "axis" && side && words.Length == 4 && float.TryParse(words[2], out float x) && float.TryParse(words[3], out float y))
             controller.thumbStickAxis = new UnityEngine.Vector2(x, y);
@@ -79,7 +80,7 @@ public class Host : IDisposable
         else if (command == "menu")
             PrintMenu(Page.Root, "");
         else if (command == "press" && words.Length >= 2)
-            FindFunction(Page.Root, line.Trim().Substring(6).Trim())?.Callback?.Invoke();
+            FindFunction(Page.Root, string.Join(" ", words.Skip(1)))?.Callback?.Invoke();
         else
             Console.WriteLine($"Not a command: {line}");
     }
