@@ -50,6 +50,7 @@ namespace lumod
             foreach (string file in Directory.GetFiles(scriptsDir, "*.lua"))
             {
                 MelonLogger.Msg("Loading " + file);
+                if (!scriptPages.ContainsKey(file)) scriptPages[file] = LumodMenu.menu.CreatePage(file.Replace(scriptsDir, ""), Color.white, 0, true);
                 Script localScript = MakeScript(file);
                 try
                 {
@@ -298,9 +299,10 @@ namespace lumod
         
         static class LumodMenu
         {
+            public static Page menu;
             public static void CreateElements()
             {
-                var menu = Page.Root.CreatePage("_Lumod", Color.cyan, 0, true);
+                menu = Page.Root.CreatePage("_Lumod", Color.cyan, 0, true);
                 menu.CreateFunction("What?", Color.white, null);
 
                 string scriptsDir = Path.Combine(MelonEnvironment.UserDataDirectory, Main.Name);
@@ -455,7 +457,7 @@ namespace lumod
 
             public ObjectApi FindChild(string name)
             {
-                return new ObjectApi(script, go.transform.Find(name).gameObject);
+                return go.transform.Find(name) is Transform child ? new ObjectApi(script, child.gameObject) : null;
             }
             public ObjectApi Root
             {
@@ -613,7 +615,7 @@ namespace lumod
             {
                 get
                 {
-                    Camera cam = GameObject.Find("GameplaySystems [0]/DisabledContainer/Spectator Camera/").GetComponentInChildren<Camera>();
+                    Camera cam = GameObject.Find("GameplaySystems [0]/DisabledContainer/Spectator Camera/")?.GetComponentInChildren<Camera>();
                     if (cam == null) return null;
                     return new CameraApi(script, cam);
                 }

@@ -24,8 +24,14 @@ public class JobTests : ModTest
     [Fact]
     public void PressingLReloadsTheScriptsOnce()
     {
-        var log = Run("print('loaded') onUpdate(function() print('tick') end) onFixedUpdate(function() print('step') end)", "key L", "frames");
+        Run("print('loaded') onUpdate(function() print('tick') end) onFixedUpdate(function() print('step') end)");
+        Write("added.lua", "page:CreateFunction('Added', vec(1, 1, 1), function() print('pressed') end)");
+        Host.Run("key L");
+        Host.Run("frames");
+        Host.Run("press Added");
+        var log = Log;
         Assert.Contains("[NOTIFICATION Success] Lumod: Reloaded Lua scripts", log);
+        Assert.Contains("[/added.lua] pressed", log);
         var afterReload = log.Substring(log.IndexOf("Reloaded"));
         Assert.Equal(1, afterReload.Split("tick").Length - 1);
         Assert.Equal(1, afterReload.Split("step").Length - 1);
@@ -97,9 +103,11 @@ public class JobTests : ModTest
         Player.RigManager.health.alive = false;
         var log = Run(@"player.MaxHealth = 150 player.Health = 40 print(player.Health, player.MaxHealth)
             player:Teleport(vec(5, 0, 0)) print(player.MainCamera.GameObject.Name, player.SpectatorCamera.GameObject.Name, player.LeftFoot.Name)
+            local spectator = player.SpectatorCamera.GameObject spectator.Name = 'Gone' print(player.SpectatorCamera) spectator.Name = 'Spectator Camera'
             player.Health = 0 player:Revive() print(player.Health)");
         Assert.Contains("[/test.lua] 40\t150", log);
         Assert.Contains("[/test.lua] Camera\tSpectator Camera\tFootLf", log);
+        Assert.Contains("[/test.lua] nil", log);
         Assert.Contains("[/test.lua] 150", log);
         Assert.True(Player.RigManager.health.alive);
         Assert.Equal(5f, Player.Head.position.x);
@@ -112,10 +120,10 @@ public class JobTests : ModTest
             s.Name = 'Ball' s.Layer = 4 s.Position = vec(1, 2, 3) s.Rotation = vec(0, 90, 0) s.LocalScale = vec(2, 2, 2) s.MatColor = vec(0, 0, 1)
             print(s.Name, s.LayerName, tostring(s.Position), math.floor(s.Forward.x + 0.5), math.floor(s.Right.z + 0.5), tostring(s.LocalScale), tostring(s.MatColor), s.Rigidbody)
             local hand = player.RightHand
-            print(hand.Parent.Name, hand.Root.Name, #player.Chest.Children, player.PhysicsRig:FindChild('Chest').Name)
+            print(hand.Parent.Name, hand.Root.Name, #player.Chest.Children, player.PhysicsRig:FindChild('Chest').Name, player.PhysicsRig:FindChild('Nope'))
             s:Destroy() print(s.Name)");
         Assert.Contains("[/test.lua] Ball\tWater\t(1, 2, 3)\t1\t-1\t(2, 2, 2)\t(0, 0, 1)\tnil", log);
-        Assert.Contains("[/test.lua] PhysicsRig\tRigManager\t2\tChest\n[/test.lua] nil", log);
+        Assert.Contains("[/test.lua] PhysicsRig\tRigManager\t2\tChest\tnil\n[/test.lua] nil", log);
     }
 
     [Fact]

@@ -17,15 +17,6 @@ public class RuleTests : ModTest
     }
 
     [Fact]
-    public void AScriptAddedAfterStartFailsTheReloadWithAnErrorNotification()
-    {
-        Run("");
-        Write("added.lua", "");
-        Host.Run("key L");
-        Assert.Contains("[NOTIFICATION Error] Lumod: Error reloading lua: ", Log);
-    }
-
-    [Fact]
     public void RaycastGivesNilWhenNothingIsHit()
     {
         var log = Run(@"debug:DrawSphere(vec(200, 0, 5), vec(1, 1, 1), vec(1, 0, 0))
