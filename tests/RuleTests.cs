@@ -17,6 +17,15 @@ public class RuleTests : ModTest
     }
 
     [Fact]
+    public void AReloadThatThrowsSendsAnErrorNotification()
+    {
+        Run("");
+        Write("test.lua", "raycast(nil, nil, 1)");
+        Host.Run("key L");
+        Assert.Contains("[NOTIFICATION Error] Lumod: Error reloading lua: ", Log);
+    }
+
+    [Fact]
     public void RaycastGivesNilWhenNothingIsHit()
     {
         var log = Run(@"debug:DrawSphere(vec(200, 0, 5), vec(1, 1, 1), vec(1, 0, 0))
