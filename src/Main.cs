@@ -13,12 +13,9 @@ using UnityEngine.InputSystem;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MoonSharp.Interpreter.REPL;
 using MelonLoader.Utils;
 using System.IO;
-using System.Runtime.ConstrainedExecution;
 using UnityEngine.SceneManagement;
-using static BoneLib.Player;
 namespace lumod
 {
 
