@@ -89,7 +89,6 @@ namespace lumod
             scr.Globals["crate"] = new CrateApi(scr);
             scr.Globals["debug"] = new DebugApi(scr);
             scr.Globals["input"] = new InputApi(scr);
-            scr.Globals["player"] = new PlayerApi(scr);
             //function hooks
             scr.Globals["onUpdate"] = (Action<DynValue>)(fn => updateHandlers.Add(fn));
             scr.Globals["onFixedUpdate"] = (Action<DynValue>)(fn => fixedUpdateHandlers.Add(fn));
