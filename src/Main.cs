@@ -390,7 +390,7 @@ namespace lumod
         {
             private readonly Script script;
             private readonly GameObject go;
-            public override string ToString() => go == null ? $"ObjectApi(dead)" : $"ObjectApi({go.name})";
+            public override string ToString() => go == null ? "ObjectApi(dead)" : $"ObjectApi({go.name})";
             public ObjectApi(Script script, GameObject go)
             {
                 this.script = script;
@@ -725,7 +725,7 @@ namespace lumod
                 {
                     GameObject feet = Player.PhysicsRig.feet;
                     if (feet == null) return null;
-                    return new ObjectApi(script, feet.gameObject);
+                    return new ObjectApi(script, feet);
                 }
             }
             public ObjectApi LeftShoulder

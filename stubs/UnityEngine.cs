@@ -76,7 +76,6 @@ namespace UnityEngine
         public string name;
         public int layer;
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject(string name)
         {
