@@ -124,7 +124,7 @@ namespace lumod
                 var t = new Table(scr);
                 t["x"] = x; t["y"] = y; t["z"] = z;
 
-                var meta = scr.Globals.Get("VectorMetatable");
+                var meta = scr.Globals.Get("_VEC_MT");
                 t.MetaTable = (meta != null && meta.Type == DataType.Table) ? meta.Table : null;
 
                 return t;
