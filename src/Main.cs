@@ -188,11 +188,11 @@ namespace lumod
         public override void OnSceneWasLoaded(int buildIndex, string sceneName)
         {
             base.OnSceneWasLoaded(buildIndex, sceneName);
-            foreach (var l in sceneHandlers)
+            foreach (var handler in sceneHandlers)
             {
                 try
                 {
-                    l.Function.Call(sceneName);
+                    handler.Function.Call(sceneName);
                 }
                 catch (ScriptRuntimeException ex)
                 {
@@ -219,11 +219,11 @@ namespace lumod
             base.OnUpdate();
             if (Keyboard.current != null)
                 InputSystem.EnableDevice(Keyboard.current);
-            foreach (var l in updateHandlers)
+            foreach (var handler in updateHandlers)
             {
                 try
                 {
-                    l.Function.Call(l);
+                    handler.Function.Call(handler);
                 }
                 catch (ScriptRuntimeException ex)
                 {
@@ -258,11 +258,11 @@ namespace lumod
                 var key = keys[i];
                 if (!key.wasPressedThisFrame) continue;
                 string keyName = key.keyCode.ToString();
-                foreach (var l in keyHandlers)
+                foreach (var handler in keyHandlers)
                 {
                     try
                     {
-                        l.Function.Call(keyName);
+                        handler.Function.Call(keyName);
                     }
                     catch (ScriptRuntimeException ex)
                     {
@@ -275,11 +275,11 @@ namespace lumod
         public override void OnFixedUpdate()
         {
             base.OnFixedUpdate();
-            foreach (var l in fixedUpdateHandlers)
+            foreach (var handler in fixedUpdateHandlers)
             {
                 try
                 {
-                    l.Function.Call(l);
+                    handler.Function.Call(handler);
                 }
                 catch (ScriptRuntimeException ex)
                 {
