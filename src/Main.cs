@@ -905,10 +905,10 @@ namespace lumod
 
             public DebugApi(Script script) => this.script = script;
 
-            public ObjectApi DrawLine(Table fromt, Table tot, Table color, float alpha = 1.0f, float startWidth = 0.01f, float endWidth = 0.01f)
+            public ObjectApi DrawLine(Table fromTable, Table toTable, Table color, float alpha = 1.0f, float startWidth = 0.01f, float endWidth = 0.01f)
             {
-                Vector3 from = ToVector3(fromt);
-                Vector3 to = ToVector3(tot);
+                Vector3 from = ToVector3(fromTable);
+                Vector3 to = ToVector3(toTable);
                 UnityEngine.Color col = new UnityEngine.Color((float)color.Get("x").Number, (float)color.Get("y").Number, (float)color.Get("z").Number, alpha);
                 GameObject lineObj = new GameObject("DebugLine");
                 LineRenderer lr = lineObj.AddComponent<LineRenderer>();
